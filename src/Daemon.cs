@@ -32,7 +32,7 @@ namespace SmartDaemon {
 				foreach (String file in Directory.GetFiles(path)) {
 					if (file.EndsWith(suffix)) {
 						files.Add(file);
-						if (seen.Add(file)) {
+						if (seen.Add(file) && !queue.Contains(file)) {
 							queue.Enqueue(file);
 						}
 					}
