@@ -15,7 +15,7 @@ set Program $T/job.sh; set Parallel 1; set Poll 0; set Loglevel 1
 mono GUIDaemon.exe & P=$!; sleep 4
 ok start 'xdotool search --name "SmartDaemon started." >/dev/null && [ -f GUIDaemon.log ]'
 touch inbox/a.job "inbox/b b.job" inbox/c.txt
-menu 25; mv "inbox/b b.job" b; menu 25; mv b inbox/"b b.job"; menu 25; sleep 7; menu 25; sleep 1
+menu 25; mv "inbox/b b.job" b; menu 25; mv b "inbox/b b.job"; menu 25; sleep 7; menu 25; sleep 1
 ok check '[ "$(cut -c1-3 rec | tr -d "\n")" = staendstaend ] && [ $(grep -c "start.*job" rec) = 2 ] && ! grep -q Checking GUIDaemon.log'
 touch inbox/d.job; menu 25; menu 44; ended
 ok exit '[ "$(tail -1 rec)" = "end inbox/d.job" ] && grep -q "Ended inbox/d.job" GUIDaemon.log'
